@@ -96,7 +96,7 @@ public partial class MainWindow : Window
     private async void CheckUpdates_Click(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel vm) return;
-        var update = await MX36App.Models.UpdateChecker.CheckAsync(vm.Settings, manual: true);
+        var update = await MX36App.Models.UpdateChecker.CheckAsync(vm.Settings, forceCheck: true);
         if (update is not null)
         {
             await new UpdateNotificationWindow(update, vm.Settings).ShowDialog(this);
