@@ -25,6 +25,9 @@ public class Mx36Client : IDisposable
     private CancellationTokenSource? _cts;
     private Task _pollTask = Task.CompletedTask;
     private volatile bool _pausingPoll;
+    // One command at a time: two commands in flight would each restart the poll loop and read
+    // each other's replies.
+    private readonly SemaphoreSlim _commandLock = new(1, 1);
     private bool _disposed;
 
     public event EventHandler<MeterData>? MeterUpdated;
@@ -168,6 +171,7 @@ public class Mx36Client : IDisposable
     {
         if (_stream == null) return null;
         // Set before cancelling so the ending poll loop does not raise Error.
+        await _commandLock.WaitAsync(CancellationToken.None);
         _pausingPoll = true;
         _cts?.Cancel();
         // Waits at most 500 ms for the loop to stop. A timeout is ignored.
@@ -191,6 +195,7 @@ public class Mx36Client : IDisposable
             // The poll loop always restarts with a fresh token source, even when the read failed.
             _cts = new CancellationTokenSource();
             _pollTask = PollLoopAsync(_cts.Token);
+            _commandLock.Release();
         }
     }
 
@@ -198,6 +203,7 @@ public class Mx36Client : IDisposable
     public async Task<bool> SendControlCommandAsync(byte controlId, CancellationToken ct = default)
     {
         if (_stream == null) return false;
+        await _commandLock.WaitAsync(CancellationToken.None);
         _pausingPoll = true;
         _cts?.Cancel();
         try { await _pollTask.WaitAsync(TimeSpan.FromMilliseconds(500), CancellationToken.None); }
@@ -230,6 +236,7 @@ public class Mx36Client : IDisposable
             _pausingPoll = false;
             _cts = new CancellationTokenSource();
             _pollTask = PollLoopAsync(_cts.Token);
+            _commandLock.Release();
         }
     }
 
@@ -243,6 +250,7 @@ public class Mx36Client : IDisposable
         CancellationToken ct = default)
     {
         if (_stream == null) return false;
+        await _commandLock.WaitAsync(CancellationToken.None);
         _pausingPoll = true;
         _cts?.Cancel();
         try { await _pollTask.WaitAsync(TimeSpan.FromMilliseconds(500), CancellationToken.None); }
@@ -269,12 +277,14 @@ public class Mx36Client : IDisposable
             _pausingPoll = false;
             _cts = new CancellationTokenSource();
             _pollTask = PollLoopAsync(_cts.Token);
+            _commandLock.Release();
         }
     }
 
     public async Task<bool> WriteConfigAsync(Mx36Config config, CancellationToken ct = default)
     {
         if (_stream == null) return false;
+        await _commandLock.WaitAsync(CancellationToken.None);
         _pausingPoll = true;
         _cts?.Cancel();
         try { await _pollTask.WaitAsync(TimeSpan.FromMilliseconds(500), CancellationToken.None); }
@@ -299,6 +309,7 @@ public class Mx36Client : IDisposable
             _pausingPoll = false;
             _cts = new CancellationTokenSource();
             _pollTask = PollLoopAsync(_cts.Token);
+            _commandLock.Release();
         }
     }
 
