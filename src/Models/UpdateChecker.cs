@@ -16,7 +16,8 @@ public record UpdateInfo(string Version, string Date, string Notes);
 public static class UpdateChecker
 {
     // Canonical release source — server-controlled, not bundled with the app.
-    private const string ReleasesUrl = "https://releases.example/releases.json";
+    private static string ReleasesUrl =>
+        Environment.GetEnvironmentVariable("MX36_RELEASES_URL") ?? "https://releases.example/releases.json";
 
     /// <param name="forceCheck">When true, bypasses the enabled/interval gates (e.g. a manual "Check now").</param>
     public static async Task<UpdateInfo?> CheckAsync(AppSettings settings, bool forceCheck = false)
