@@ -121,8 +121,7 @@ public static class DeviceDiscovery
 
         // Read device name until next ':'
         int colonIdx = Array.IndexOf(data, (byte)':', pos);
-        // Requires at least five bytes after the name's colon, not just the four IP bytes.
-        if (colonIdx < 0 || colonIdx + 5 >= data.Length)
+        if (colonIdx < 0)
             return (null, null);
 
         string name = Encoding.ASCII.GetString(data, pos, colonIdx - pos);
