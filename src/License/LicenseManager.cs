@@ -19,8 +19,8 @@ public class LicenseManager
     private const string OfflinePublicKey =
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEkxH51svjEUY3cNIPNYn9aqu6BCXUJJlYfy3fO6QDyC6JLAgACYdXecNRBO33ZoVxqUF6hWFTKdTUrrcy2P4pvQ==";
 
-    private static string StatePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "MX36Suite", "license.json");
+    private static string StatePath => Path.Combine(Environment.GetFolderPath(
+        Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "MX36Suite", "license.json");
 
     private sealed class State
     {

@@ -8,8 +8,8 @@ namespace MX36App.Models;
 /// </summary>
 public class AppSettings
 {
-    private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "MX36Suite", "settings.json");
+    private static string FilePath => Path.Combine(Environment.GetFolderPath(
+        Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "MX36Suite", "settings.json");
 
     public bool CheckForUpdates { get; set; } = true;
     public DateTime LastUpdateCheck { get; set; }

@@ -170,8 +170,8 @@ public class Mx36Client : IDisposable
     public async Task<Mx36Config?> ReadConfigAsync(CancellationToken ct = default)
     {
         if (_stream == null) return null;
-        // Set before cancelling so the ending poll loop does not raise Error.
         await _commandLock.WaitAsync(CancellationToken.None);
+        // Set before cancelling so the ending poll loop does not raise Error.
         _pausingPoll = true;
         _cts?.Cancel();
         // Waits at most 500 ms for the loop to stop. A timeout is ignored.
