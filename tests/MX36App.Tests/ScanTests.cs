@@ -50,6 +50,23 @@ public class ScanTests
         Assert.True(vm.CanScan);
     }
 
+    [AvaloniaFact]
+    public void AdapterListStartsWithAllAdaptersThenEachUpIPv4AddressButLoopback()
+    {
+        var vm = new MainWindowViewModel();
+        vm.SelectedAdapter = null;
+        vm.RefreshAdaptersCommand.Execute(null);
+
+        Assert.Same(NetworkAdapterInfo.All, vm.NetworkAdapters[0]);
+        Assert.Same(NetworkAdapterInfo.All, vm.SelectedAdapter);
+        Assert.All(vm.NetworkAdapters.Skip(1), a =>
+        {
+            Assert.Equal(AddressFamily.InterNetwork, a.Address.AddressFamily);
+            Assert.False(IPAddress.IsLoopback(a.Address));
+            Assert.Contains(a.Address.ToString(), a.ToString());
+        });
+    }
+
     private sealed class SyncProgress(List<string> reports) : IProgress<string>
     {
         public void Report(string value) { lock (reports) reports.Add(value); }

@@ -8,7 +8,7 @@ using MX36App.Views;
 
 namespace MX36App.Tests;
 
-public class ViewOptionsTests
+public class WindowTests
 {
     private static string SettingsFile => Path.Combine(TestSetup.DataFolder, "MX36Suite", "settings.json");
 
@@ -43,5 +43,12 @@ public class ViewOptionsTests
 
         Assert.True(settings.CheckForUpdates && settings.ShowMicInMeter && settings.ShowLineInControls);
         Assert.Equal(default, settings.LastUpdateCheck);
+    }
+
+    [AvaloniaFact]
+    public void AboutShowsTheAppVersion()
+    {
+        var about = new AboutWindow();
+        Assert.Equal(new MainWindowViewModel().AppVersion, about.FindControl<TextBlock>("VersionText")!.Text);
     }
 }
