@@ -22,7 +22,7 @@ public partial class SettingsViewModel : ObservableObject
 
     // Index = Channel34Mode value
     public string[] AesModes { get; } = ["Normal (in use)", "Ignore", "Copy of 1 & 2", "Mono sum of 1 & 2"];
-    public string[] AnalogTypes { get; } = ["Normal (in use)", "Ignore", "Copy of 1 & 2", "Mono sum of 1 & 2"];
+    public string[] AnalogTypes => AesModes;
     public string[] ExtSyncModes { get; } = ["Internal", "External"];
     // In DanteAuxMode's order
     public string[] DanteAuxModes { get; } = ["Ignored", "Routed to main outputs", "Follow remote control"];

@@ -7,13 +7,21 @@ namespace MX36App.Tests;
 
 public class DeviceSettingsTests
 {
+    private static async Task<(UnitSimulator, Mx36Client)> ConnectedAsync()
+    {
+        var unit = new UnitSimulator(IPAddress.Loopback);
+        unit.Start();
+        var client = new Mx36Client();
+        await client.ConnectAsync("127.0.0.1");
+        return (unit, client);
+    }
+
     [Fact]
     public async Task ReadEditApplyAndReadAgainShowsTheChangesAndKeepsUnmodelledBytes()
     {
-        using var unit = new UnitSimulator(IPAddress.Loopback);
-        unit.Start();
-        using var client = new Mx36Client();
-        await client.ConnectAsync("127.0.0.1");
+        var (unit, client) = await ConnectedAsync();
+        using var _ = unit;
+        using var __ = client;
         var vm = new SettingsViewModel(client);
         Assert.True(vm.IsConnected);
 
@@ -48,10 +56,9 @@ public class DeviceSettingsTests
     [Fact]
     public async Task ApplyRefusesABadAddressAndApplyBeforeReadSendsNothing()
     {
-        using var unit = new UnitSimulator(IPAddress.Loopback);
-        unit.Start();
-        using var client = new Mx36Client();
-        await client.ConnectAsync("127.0.0.1");
+        var (unit, client) = await ConnectedAsync();
+        using var _ = unit;
+        using var __ = client;
         var vm = new SettingsViewModel(client);
         var before = (byte[])unit.Config.Clone();
 
