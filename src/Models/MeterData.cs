@@ -53,8 +53,7 @@ public class MeterData
         for (int i = 0; i < 4; i++) m.InputCAnalogMeters[i] = d[8 + i];
         for (int i = 0; i < 4; i++) m.InputAAesMeters[i]    = d[16 + i];
         for (int i = 0; i < 4; i++) m.InputBAesMeters[i]    = d[20 + i];
-        // Input C AES meters always show silence
-        for (int i = 0; i < 4; i++) m.InputCAesMeters[i]    = SilenceValue;
+        for (int i = 0; i < 4; i++) m.InputCAesMeters[i]    = d[24 + i];
         for (int i = 0; i < 4; i++) m.InputADanteMeters[i]  = d[28 + i];
         for (int i = 0; i < 4; i++) m.InputBDanteMeters[i]  = d[32 + i];
         for (int i = 0; i < 4; i++) m.InputCDanteMeters[i]  = d[36 + i];

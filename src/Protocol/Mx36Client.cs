@@ -51,7 +51,8 @@ public class Mx36Client : IDisposable
             if (ct.IsCancellationRequested) break;
             if (attempt > 0)
             {
-                await Task.Delay(RetryDelayMs, ct);
+                try { await Task.Delay(RetryDelayMs, ct); }
+                catch (OperationCanceledException) { break; }
                 SetState(ConnectionState.Connecting);
             }
 
@@ -92,7 +93,13 @@ public class Mx36Client : IDisposable
                 _stream?.Dispose(); _stream = null;
                 _tcp.Dispose(); _tcp = null;
             }
-            catch (OperationCanceledException) { break; }
+            // A handshake timeout is a failed attempt; only the caller's cancellation ends the loop.
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                _stream?.Dispose(); _stream = null;
+                _tcp?.Dispose(); _tcp = null;
+                break;
+            }
             catch
             {
                 _stream?.Dispose(); _stream = null;
@@ -100,7 +107,7 @@ public class Mx36Client : IDisposable
             }
         }
 
-        // Reached after three failed attempts, or when cancellation arrives during an attempt.
+        // Reached after three failed attempts, or when the caller cancels during or between attempts.
         SetState(ConnectionState.Error);
     }
 
@@ -144,12 +151,22 @@ public class Mx36Client : IDisposable
             SetState(ConnectionState.Error);
     }
 
-    /// <summary>Read device firmware version and serial number (index 0 read).</summary>
+    /// <summary>
+    /// Read device firmware version and serial number (index 0 read), pausing the poll loop while
+    /// the request is in flight.
+    /// </summary>
     public async Task<string?> ReadDeviceInfoAsync(CancellationToken ct = default)
     {
         if (_stream == null) return null;
+        await _commandLock.WaitAsync(CancellationToken.None);
+        _pausingPoll = true;
+        _cts?.Cancel();
+        try { await _pollTask.WaitAsync(TimeSpan.FromMilliseconds(500), CancellationToken.None); }
+        catch { }
         try
         {
+            await Task.Delay(100, CancellationToken.None);
+            DrainStream();
             await _stream.WriteAsync(Mx36Packets.DeviceInfoReadRequest, ct);
             var raw = await Mx36Packets.ReadExactAsync(_stream, 263, ct);
             if (raw == null) return null;
@@ -162,6 +179,13 @@ public class Mx36Client : IDisposable
             return $"{fw} — {sn}";
         }
         catch { return null; }
+        finally
+        {
+            _pausingPoll = false;
+            _cts = new CancellationTokenSource();
+            _pollTask = PollLoopAsync(_cts.Token);
+            _commandLock.Release();
+        }
     }
 
     /// <summary>

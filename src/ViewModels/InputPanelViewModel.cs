@@ -18,7 +18,7 @@ public partial class InputPanelViewModel : ObservableObject
     // ── Input type selection ────────────────────────────────────────
     [ObservableProperty] private int _inputTypeIndex = 1; // AES default
     public static ObservableCollection<string> InputTypeOptions { get; } = ["Analog", "AES", "Dante"];
-    public ObservableCollection<string> FailbackOptions { get; } = ["None"];
+    public ObservableCollection<string> FailbackOptions { get; } = ["Analog", "Dante", "None"];
 
     /// <summary>Display name of the currently selected input type.</summary>
     public string InputTypeLabel => InputTypeIndex switch { 1 => "AES", 2 => "Dante", _ => "Analog" };
@@ -93,6 +93,8 @@ public partial class InputPanelViewModel : ObservableObject
         OnPropertyChanged(nameof(IsSignalOk));
         OnPropertyChanged(nameof(IsSignalWarning));
         OnPropertyChanged(nameof(IsFailbackAlert));
+        OnPropertyChanged(nameof(IsFailbackSignalOk));
+        OnPropertyChanged(nameof(IsFailbackNotReady));
 
         FailbackOptions.Clear();
         switch (value)
@@ -134,6 +136,7 @@ public partial class InputPanelViewModel : ObservableObject
         OnPropertyChanged(nameof(IsFailbackAlert));
         OnPropertyChanged(nameof(IsFailbackCritical));
         OnPropertyChanged(nameof(IsFailbackSignalOk));
+        OnPropertyChanged(nameof(IsFailbackNotReady));
     }
 
     partial void OnFailbackSignalValidChanged(bool value)

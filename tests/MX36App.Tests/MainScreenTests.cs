@@ -1,6 +1,8 @@
 using System.Net;
+using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using Mx36Simulator;
+using MX36App.Models;
 using MX36App.Protocol;
 using MX36App.ViewModels;
 using static MX36App.Tests.TestSetup;
@@ -29,7 +31,8 @@ public class MainScreenTests
 
         Assert.Equal("Connected  127.0.0.1", vm.ConnectionStatus);
         Assert.True(vm.CanOpenSettings);
-        Assert.True(await WaitUntil(() => vm.Metering.OutCh1 > 0 && vm.Metering.InputA.AnCh1 > 0));
+        Assert.True(await WaitUntil(() => vm.Metering.OutCh1 > 0 && vm.Metering.InputA.AnCh1 > 0
+            && vm.Metering.InputC.AesCh1 > 0));
         Assert.True(vm.Metering.InputA.IsActive);
 
         vm.DisconnectCommand.Execute(null);
@@ -73,6 +76,22 @@ public class MainScreenTests
         Assert.True(await WaitUntil(() => lostIp == "127.0.0.1"));
         Assert.Equal("Connection lost", vm.ConnectionStatus);
         Assert.False(vm.IsConnected);
+    }
+
+    [Fact]
+    public async Task AFirstHandshakeThatTimesOutIsRetried()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, UnitSimulator.Port);
+        silent.Start();
+        using var client = new Mx36Client();
+        var connect = client.ConnectAsync("127.0.0.1");
+        using var held = await silent.AcceptTcpClientAsync();
+        silent.Stop();
+        using var unit = new UnitSimulator(IPAddress.Loopback);
+        unit.Start();
+
+        await connect;
+        Assert.Equal(ConnectionState.Connected, client.State);
     }
 
     [AvaloniaFact]
@@ -126,8 +145,14 @@ public class MainScreenTests
         Assert.Equal(ConnectionState.Connected, client.State);
         await Task.Delay(100);
 
-        Assert.Equal("2.4.1 — MX36-123456", await client.ReadDeviceInfoAsync());
+        int frames = 0;
+        client.MeterUpdated += (_, _) => frames++;
+        for (var end = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < end;)
+            Assert.Equal("2.4.1 — MX36-123456", await client.ReadDeviceInfoAsync());
         Assert.NotNull(await client.ReadConfigAsync());
+        frames = 0;
+        await Task.Delay(300);
+        Assert.True(frames > 3, $"{frames} meter frames after the reads");
     }
 
     [AvaloniaFact]
@@ -135,6 +160,8 @@ public class MainScreenTests
     {
         var (unit, vm) = await ConnectedAsync();
         using var _ = unit;
+        var fresh = new InputPanelViewModel();
+        Assert.Equal(fresh.FailbackLabel, "Fallback: " + fresh.FailbackOptions[fresh.FailbackIndex]);
         var c = vm.Metering.InputC;
         Assert.True(await WaitUntil(() => c.InputTypeIndex == 1 && c.FailbackIndex == 0));
 
@@ -147,5 +174,30 @@ public class MainScreenTests
         Assert.Equal((2, 2), (c.InputTypeIndex, c.FailbackIndex));
         Assert.Equal("Fallback: None", c.FailbackLabel);
         vm.DisconnectCommand.Execute(null);
+    }
+
+    [AvaloniaFact]
+    public void FailbackIndicatorsAreRaisedWhenTheReportedModeChangesThem()
+    {
+        var m = new MainWindowViewModel().Metering;
+        var raised = new List<string?>();
+        m.InputA.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        static MeterData Frame(byte modeA) { var d = new byte[64]; d[53] = modeA; return MeterData.FromDataBytes(d); }
+
+        // AES with Dante failback and no signal: the backup is not ready, until the unit uses it.
+        m.ApplyMeterData(Frame(0x09));
+        Assert.True(m.InputA.IsFailbackNotReady);
+        raised.Clear();
+        m.ApplyMeterData(Frame(0x49));
+        Assert.False(m.InputA.IsFailbackNotReady);
+        Assert.Contains(nameof(InputPanelViewModel.IsFailbackNotReady), raised);
+
+        // AES with Analog failback, both signals present; then Analog, which has no failback.
+        m.ApplyMeterData(Frame(0x31));
+        Assert.True(m.InputA.IsFailbackSignalOk);
+        raised.Clear();
+        m.ApplyMeterData(Frame(0x30));
+        Assert.False(m.InputA.IsFailbackSignalOk);
+        Assert.Contains(nameof(InputPanelViewModel.IsFailbackSignalOk), raised);
     }
 }
