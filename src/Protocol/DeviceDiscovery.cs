@@ -215,9 +215,9 @@ public static class DeviceDiscovery
         var addr = address.GetAddressBytes();
         var maskB = mask.GetAddressBytes();
         int zeroBits = CountZeroBits(maskB);
-        // Caps the sweep at 16 host bits. A /8 on 10.x.x.x therefore scans only 10.x.0.1 to
-        // 10.x.255.254.
-        if (zeroBits > 16) zeroBits = 16;   // safety: max 65534 hosts
+        // Caps the sweep at 16 host bits, in the host's own /16. A /8 on 10.x.x.x therefore scans
+        // only 10.x.0.1 to 10.x.255.254.
+        if (zeroBits > 16) { zeroBits = 16; maskB = [255, 255, 0, 0]; }   // safety: max 65534 hosts
 
         var network = new byte[4];
         for (int i = 0; i < 4; i++) network[i] = (byte)(addr[i] & maskB[i]);

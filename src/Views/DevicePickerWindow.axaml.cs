@@ -99,4 +99,13 @@ public partial class DevicePickerWindow : Window
         _vm.CancelScanCommand.Execute(null);
         Close();
     }
+
+    // Closing with the window's own control cleans up as Cancel does.
+    protected override void OnClosed(EventArgs e)
+    {
+        _vm.DiscoveredDevices.CollectionChanged -= OnDevicesChanged;
+        _vm.PropertyChanged -= OnVmPropertyChanged;
+        _vm.CancelScanCommand.Execute(null);
+        base.OnClosed(e);
+    }
 }
