@@ -160,7 +160,6 @@ public static class DeviceDiscovery
         foreach (var ip in subnetIps)
         {
             if (ct.IsCancellationRequested) break;
-            var ipCopy = ip;
             // Waits before starting each task. Every task releases its slot in finally.
             try { await sem.WaitAsync(ct); }
             catch (OperationCanceledException) { break; }
@@ -175,8 +174,8 @@ public static class DeviceDiscovery
                     // Each probe gets 400 ms. Any host that accepts on port 8642 counts as a unit.
                     cts.CancelAfter(TcpTimeoutMs);
                     using var tcp = new TcpClient();
-                    await tcp.ConnectAsync(ipCopy, TcpPort, cts.Token);
-                    report(ipCopy, ipCopy);
+                    await tcp.ConnectAsync(ip, TcpPort, cts.Token);
+                    report(ip, ip);
                 }
                 catch { }
                 finally { sem.Release(); }

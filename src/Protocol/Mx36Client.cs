@@ -132,8 +132,7 @@ public class Mx36Client : IDisposable
                 if (data != null)
                 {
                     failures = 0;
-                    var md = MeterData.FromDataBytes(data);
-                    MeterUpdated?.Invoke(this, md);
+                    MeterUpdated?.Invoke(this, MeterData.FromDataBytes(data));
                 }
 
                 await Task.Delay(PollIntervalMs, ct);
@@ -174,8 +173,8 @@ public class Mx36Client : IDisposable
             if (data == null) return null;
             // The 256-byte payload holds the serial at bytes 180–211 and the firmware at 212–243.
             // Trailing NULs and spaces are stripped.
-            string sn = System.Text.Encoding.ASCII.GetString(data, 180, 32).TrimEnd('\0', ' ');
-            string fw = System.Text.Encoding.ASCII.GetString(data, 212, 32).TrimEnd('\0', ' ');
+            string sn = Encoding.ASCII.GetString(data, 180, 32).TrimEnd('\0', ' ');
+            string fw = Encoding.ASCII.GetString(data, 212, 32).TrimEnd('\0', ' ');
             return $"{fw} — {sn}";
         }
         catch { return null; }

@@ -140,7 +140,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         var progress = new Progress<string>(entry =>
         {
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            Dispatcher.UIThread.Post(() =>
             {
                 // entry format: "ip|friendlyName" — display friendly name with the IP
                 var parts = entry.Split('|', 2);

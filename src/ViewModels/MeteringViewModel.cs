@@ -84,7 +84,7 @@ public partial class MeteringViewModel : ObservableObject
         await _client.SendInputModeCommandAsync(
             vm.Channel,
             (byte)vm.InputTypeIndex,
-            (byte)vm.FailbackByte);
+            vm.FailbackByte);
     }
 
     private bool _suppressInputCommands;
@@ -184,13 +184,13 @@ public partial class MeteringViewModel : ObservableObject
     }
 
     // ── Switch and mic/line toggle commands (sent to the device outside demo mode) ──
-    [RelayCommand] private async Task ToggleSwitchAAsync() { if (IsDemoMode) { SwitchA = !SwitchA; InputA.IsActive = SwitchA; return; } if (_client == null) return; SwitchA = !SwitchA; await _client.SendControlCommandAsync((byte)0x18); }
-    [RelayCommand] private async Task ToggleSwitchBAsync() { if (IsDemoMode) { SwitchB = !SwitchB; InputB.IsActive = SwitchB; return; } if (_client == null) return; SwitchB = !SwitchB; await _client.SendControlCommandAsync((byte)0x19); }
-    [RelayCommand] private async Task ToggleSwitchCAsync() { if (IsDemoMode) { SwitchC = !SwitchC; InputC.IsActive = SwitchC; return; } if (_client == null) return; SwitchC = !SwitchC; await _client.SendControlCommandAsync((byte)0x1A); }
-    [RelayCommand] private async Task ToggleMicOnAsync() { if (IsDemoMode) { MicOn = !MicOn; return; } if (_client == null) return; MicOn = !MicOn; await _client.SendControlCommandAsync((byte)0x01); }
-    [RelayCommand] private async Task ToggleMicListenAsync() { if (IsDemoMode) { MicListen = !MicListen; return; } if (_client == null) return; MicListen = !MicListen; await _client.SendControlCommandAsync((byte)0x06); }
-    [RelayCommand] private async Task ToggleLineOnAsync() { if (IsDemoMode) { LineOn = !LineOn; return; } if (_client == null) return; LineOn = !LineOn; await _client.SendControlCommandAsync((byte)0x07); }
-    [RelayCommand] private async Task ToggleLineListenAsync() { if (IsDemoMode) { LineListen = !LineListen; return; } if (_client == null) return; LineListen = !LineListen; await _client.SendControlCommandAsync((byte)0x09); }
+    [RelayCommand] private async Task ToggleSwitchAAsync() { if (IsDemoMode) { SwitchA = !SwitchA; InputA.IsActive = SwitchA; return; } if (_client == null) return; SwitchA = !SwitchA; await _client.SendControlCommandAsync(Mx36Packets.CtrlSwitchA); }
+    [RelayCommand] private async Task ToggleSwitchBAsync() { if (IsDemoMode) { SwitchB = !SwitchB; InputB.IsActive = SwitchB; return; } if (_client == null) return; SwitchB = !SwitchB; await _client.SendControlCommandAsync(Mx36Packets.CtrlSwitchB); }
+    [RelayCommand] private async Task ToggleSwitchCAsync() { if (IsDemoMode) { SwitchC = !SwitchC; InputC.IsActive = SwitchC; return; } if (_client == null) return; SwitchC = !SwitchC; await _client.SendControlCommandAsync(Mx36Packets.CtrlSwitchC); }
+    [RelayCommand] private async Task ToggleMicOnAsync() { if (IsDemoMode) { MicOn = !MicOn; return; } if (_client == null) return; MicOn = !MicOn; await _client.SendControlCommandAsync(Mx36Packets.CtrlMicOn); }
+    [RelayCommand] private async Task ToggleMicListenAsync() { if (IsDemoMode) { MicListen = !MicListen; return; } if (_client == null) return; MicListen = !MicListen; await _client.SendControlCommandAsync(Mx36Packets.CtrlMicListen); }
+    [RelayCommand] private async Task ToggleLineOnAsync() { if (IsDemoMode) { LineOn = !LineOn; return; } if (_client == null) return; LineOn = !LineOn; await _client.SendControlCommandAsync(Mx36Packets.CtrlLineOn); }
+    [RelayCommand] private async Task ToggleLineListenAsync() { if (IsDemoMode) { LineListen = !LineListen; return; } if (_client == null) return; LineListen = !LineListen; await _client.SendControlCommandAsync(Mx36Packets.CtrlLineListen); }
 
     private CancellationTokenSource? _demoCts;
     private double _demoPhase;

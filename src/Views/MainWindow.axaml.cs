@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     private async Task CheckForUpdatesAsync()
     {
         if (DataContext is not MainWindowViewModel vm) return;
-        var update = await MX36App.Models.UpdateChecker.CheckAsync(vm.Settings);
+        var update = await UpdateChecker.CheckAsync(vm.Settings);
         if (update is null) return;
 
         await Dispatcher.UIThread.InvokeAsync(async () =>
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
     private async void CheckUpdates_Click(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel vm) return;
-        var update = await MX36App.Models.UpdateChecker.CheckAsync(vm.Settings, forceCheck: true);
+        var update = await UpdateChecker.CheckAsync(vm.Settings, forceCheck: true);
         if (update is not null)
         {
             await new UpdateNotificationWindow(update, vm.Settings).ShowDialog(this);
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
                         Text = "You are running the latest version.",
                         Foreground = Brushes.White,
                         FontSize = 13,
-                        TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                        TextWrapping = TextWrapping.Wrap,
                     },
                     okBtn,
                 },
