@@ -34,9 +34,6 @@ public partial class InputConfigWindow : Window
         RefreshTypeButtons();
         RefreshFailback();
 
-        NoteText.Text = panel.Channel == 2
-            ? "Ch C=0x02 confirmed"
-            : "";
         NoteText.Text = "";
     }
 
