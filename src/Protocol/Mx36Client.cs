@@ -265,9 +265,9 @@ public class Mx36Client : IDisposable
 
     /// <summary>
     /// Change one channel's input mode.
-    /// channel: 1=CH1, 2=CH2, 3=CH3
-    /// inputTypeByte: 0=MIC, 1=LINE
-    /// failbackByte:  0=normal, 1=auto failback
+    /// channel: 0=A, 1=B, 2=C
+    /// inputTypeByte: 0=Analog, 1=AES, 2=Dante
+    /// failbackByte:  failback source 0=Analog, 1=AES, 2=Dante, 3=none
     /// </summary>
     public async Task<bool> SendInputModeCommandAsync(byte channel, byte inputTypeByte, byte failbackByte,
         CancellationToken ct = default)

@@ -70,15 +70,15 @@ public static class Mx36Packets
     // ── Channel input mode command (reg=0x06) ──────────────────────────────
     // Uses command 0x15, register 6.
     //
-    //   channel: 1=CH1  2=CH2  3=CH3
-    //   inputTypeByte: 0=MIC  1=LINE   (low bits of byte 10)
-    //   failbackByte:  0=normal  1=auto failback (shifted left by 4 into byte 10)
+    //   channel: 0=A  1=B  2=C
+    //   inputTypeByte: 0=Analog  1=AES  2=Dante   (low bits of byte 10)
+    //   failbackByte:  failback source 0=Analog  1=AES  2=Dante  3=none (shifted left by 4 into byte 10)
     //
     // Wire layout (13 bytes total):
     //   [0]  0xF6  [1] 0x00  [2] 0x0C  [3] 0x28
     //   [4]  0xA5  [5] 0x14  [6] 0x15  [7] 0x06   ← command + register
     //   [8]  0x00                                   ← reserved
-    //   [9]  channel  (1-based)
+    //   [9]  channel  (0-based)
     //   [10] failback<<4 | inputTypeByte            ← config byte
     //   [11] 0x00
     //   [12] checksum
@@ -90,7 +90,7 @@ public static class Mx36Packets
         pkt[4] = 0xA5; pkt[5] = 0x14; pkt[6] = 0x15; pkt[7] = 0x06;  // command 0x15, reg 6
         pkt[8] = 0x00;
         pkt[9] = channel;
-        // Failback goes in the high nibble. LINE with auto failback gives 0x11.
+        // Failback goes in the high nibble. Dante with AES failback gives 0x12.
         pkt[10] = (byte)((failbackByte << 4) | inputTypeByte);
         pkt[11] = 0x00;
         pkt[12] = Checksum(pkt, 12);
